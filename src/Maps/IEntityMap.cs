@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Dorm.Maps
+{
+    public interface IEntityMap
+    {
+        List<MappedProperty> MappedProperties { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dorm.QueryObject
+{
+    public enum JoinType
+    {
+        INNER,
+        LEFT,
+        RIGHT
+    }
+}

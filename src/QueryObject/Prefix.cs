@@ -1,0 +1,10 @@
+namespace Dorm.QueryObject
+{
+    public enum Prefix
+    {
+        Normal,
+        Count,
+        Top,
+        Max
+    }
+}

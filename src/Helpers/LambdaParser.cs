@@ -9,7 +9,8 @@ namespace Dorm.Helpers
         {
             if (expressionTree.Body is UnaryExpression)
             {
-                return (((UnaryExpression)expressionTree.Body).Operand as MemberExpression).Member.Name;
+                var operand = ((UnaryExpression)expressionTree.Body).Operand as MemberExpression;
+                return (operand.Expression is MemberExpression ? ((MemberExpression)operand.Expression).Member.Name + "." : "") + operand.Member.Name;
             }
 
             if (expressionTree.Body is MemberExpression)

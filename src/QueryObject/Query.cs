@@ -448,7 +448,7 @@ namespace Dorm.QueryObject
         {
             query.AppendLine("ORDER BY");
             query.Append("      ");
-            if (PropertiesToJoin != null)
+            if (!Orders[0].ToString().Contains("."))
                 query.Append(EntityName + ".");
             query.AppendLine(Orders[0].ToString());
             if (Orders.Count > 1)

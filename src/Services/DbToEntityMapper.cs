@@ -98,13 +98,13 @@ namespace Dorm.Services
         {
             foreach (var component in mappedProperties.Where(m => m.MappingType == MappedProperty.MappingTypes.Component))
             {
-                if (dataReader.GetSchemaTable().Select("ColumnName Like '%" + component.PropertyName + "_%'").Length > 0)
+                if (dataReader.GetSchemaTable().Select("ColumnName Like '%" + component.PropertyName + "%'").Length > 0)
                 {
                     var componentMap = MapLocator.GetMap(component.PropertyType);
                     var componentInstance = Activator.CreateInstance(component.PropertyType);
                     foreach (var property in componentMap.Where(p => p.MappingType == MappedProperty.MappingTypes.Simple))
                     {
-                        var aliasedProperty = IncludeAlias ? alias + "_" + component.PropertyName + "_" + property.PropertyName : component.PropertyName + "_" + property.PropertyName;
+                        var aliasedProperty = IncludeAlias ? alias + "_" + component.PropertyName + "_" + property.PropertyName : component.PropertyName + property.PropertyName;
                         var value = dataReader[aliasedProperty];
 
                         if (value != null && value != DBNull.Value)

@@ -45,7 +45,7 @@ namespace Dorm.Services
 
                 if (loadProperty.MappingType == MappedProperty.MappingTypes.Reference)
                 {
-                    var foreignKeySql = "SELECT " + propertyToLoadTypeName + "ID FROM " + entityType.Name +
+                    var foreignKeySql = "SELECT " + propertyToLoadName + "ID FROM " + entityType.Name +
                                         " WHERE ID = " + entityId;
 
                     sql = "SELECT " + propertyToLoadTypeName + ".* FROM " + propertyToLoadTypeName +
@@ -79,7 +79,7 @@ namespace Dorm.Services
                 var list = (IList) Activator.CreateInstance(propertyType);
                 list = new DbToEntityMapper().Map(propertyToLoadType, list, dataAccess.ExecuteReader(sql));
                 var replaceValue = loadProperty.MappingType == MappedProperty.MappingTypes.Reference
-                                       ? list[0]
+                                       ? (list.Count > 0 ? list[0] : null)
                                        : list;
                 entityType.GetProperty(propertyToLoadName)
                     .SetValue(entity, replaceValue, null);

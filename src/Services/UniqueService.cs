@@ -24,7 +24,7 @@ namespace Dorm.Services
                 query.Filter(expression).Equals(entityInfo.GetValue(propertyToCheckName));
             }
 
-            query.Filter(typeof (T) + ".ID").NotEquals(entityInfo.ID);
+            query.Filter(typeof (T).Name + ".ID").NotEquals(entityInfo.ID);
 
             var result = Convert.ToInt32(dataAccess.ExecuteScalar(query.ToString())) == 0;
             return result;

@@ -1,0 +1,11 @@
+namespace Dorm.Maps
+{
+    public class MapOption
+    {
+        private MappedProperty _mappedProperty;
+        public MapOption(MappedProperty mappedProperty)
+        {
+            _mappedProperty = mappedProperty;
+        }
+    }
+}

@@ -43,9 +43,9 @@ namespace Dorm.Tests
                 "CREATE TABLE Invoice (\n  ID bigint IDENTITY(1,1) PRIMARY KEY\n ,Number int\n ,Total decimal(20)\n ,Paid bit\n" +
                 " ,Date smalldatetime\n ,Status int\n ,BuyerID bigint\n ,ShipToStreet varchar(200)\n ,ShipToCity varchar(200)\n);\n" +
                 "CREATE TABLE InvoiceTag (\n  InvoiceID bigint\n ,TagID bigint\n);\n",
-                this.db.ScriptTable<Invoice>().Replace("\r\n", "\n"));
+                this.db.ScriptTable<Invoice>());
             var tables = this.db.ScriptAll().Split('\n').Where(l => l.StartsWith("CREATE TABLE")).OrderBy(l => l);
-            Assert.Equal(new[] { "CREATE TABLE Customer (", "CREATE TABLE Invoice (", "CREATE TABLE InvoiceTag (", "CREATE TABLE Line (", "CREATE TABLE Tag (" }, tables.Select(l => l.Trim()));
+            Assert.Equal(new[] { "CREATE TABLE Customer (", "CREATE TABLE Invoice (", "CREATE TABLE InvoiceTag (", "CREATE TABLE Line (", "CREATE TABLE Tag (" }, tables);
         }
 
         [Fact]
@@ -242,14 +242,14 @@ namespace Dorm.Tests
         public void WritesQueryObjectsAsSql()
         {
             Assert.Equal("SELECT \nMAX (Number) \nFROM Invoice\nLEFT JOIN Customer Buyer\nON Invoice.BuyerID = Buyer.ID\n",
-                new Query<Invoice>().Max(x => x.Number).ToString().Replace("\r\n", "\n"));
+                new Query<Invoice>().Max(x => x.Number).ToString());
             Assert.Equal(
                 "SELECT \nTOP (3) \n  Line.ID Line_ID\n, Line.Product Line_Product\n, Line.Quantity Line_Quantity\n" +
                 ", Invoice.ID Invoice_ID\n, Invoice.Number Invoice_Number\n, Invoice.Total Invoice_Total\n, Invoice.Paid Invoice_Paid\n" +
                 ", Invoice.Date Invoice_Date\n, Invoice.Status Invoice_Status\nFROM Line\nLEFT JOIN Invoice Invoice\nON Line.InvoiceID = Invoice.ID\n" +
                 "WHERE\n      Line.Quantity >= 2\n  AND Invoice.Number = 7\nORDER BY\n      Invoice.Number DESC\n     ,Line.Product ASC\n",
                 new Query<Line>().Filter(x => x.Quantity).GreatherThanOrEqual(2).Filter(x => x.Invoice.Number).Equals(7)
-                    .Order(x => x.Invoice.Number, false).Order(x => x.Product).Top(3).ToString().Replace("\r\n", "\n"));
+                    .Order(x => x.Invoice.Number, false).Order(x => x.Product).Top(3).ToString());
             Assert.Equal("INSERT INTO Customer\n (Name\n ,HomeCity\n ) VALUES\n ('O''Neil'\n ,'Cork'\n ) \n SELECT SCOPE_IDENTITY()\n",
                 new Insert().Into<Customer>().Values(new Customer { Name = "O'Neil", Home = new Address { City = "Cork" } }).ReturnID().ToString());
             Assert.Equal("UPDATE Customer SET\n  Name = 'Eve'\n ,HomeStreet = NULL\n ,HomeCity = NULL\nWHERE\n      ID = 4\n",

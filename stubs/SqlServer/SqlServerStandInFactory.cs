@@ -17,7 +17,7 @@ namespace SqlServerStandIn
         }
     }
 
-    public class StandInConnection : SqliteConnection
+    internal class StandInConnection : SqliteConnection
     {
         public override SqliteCommand CreateCommand()
         {
@@ -25,7 +25,7 @@ namespace SqlServerStandIn
         }
     }
 
-    public class StandInCommand : SqliteCommand
+    internal class StandInCommand : SqliteCommand
     {
         public override string CommandText
         {
@@ -47,9 +47,8 @@ namespace SqlServerStandIn
         /// <summary>
         ///     Rewrites what SQLite doesn't take of T-SQL, outside the string literals
         /// </summary>
-        public static string ToSqlite(string sql)
+        private static string ToSqlite(string sql)
         {
-            if (sql == null) return null;
             // The even parts of a split on ' lie outside the literals, also where a literal holds ''
             var parts = sql.Split('\'');
             var limit = "";

@@ -9,7 +9,7 @@ using System.Globalization;
 
 namespace SqlServerStandIn
 {
-    public class StandInDataReader : DbDataReader
+    internal class StandInDataReader : DbDataReader
     {
         private static readonly Dictionary<string, Type> SqlServerTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
         {

@@ -46,6 +46,7 @@ namespace Dorm.Tests
                 Status = InvoiceStatus.Sent,
                 Buyer = this.ann,
                 ShipTo = new Address { Street = "Dock 4", City = "Bergen" },
+                InvoiceTo = new Address { City = "Molde" },
                 Lines = new List<Line> { new Line { Product = "Bolt", Quantity = 3 }, new Line { Product = "Nut", Quantity = 5 } },
                 Tags = new List<Tag> { this.urgent },
             };

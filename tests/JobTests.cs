@@ -30,8 +30,8 @@ namespace Dorm.Tests
             Assert.Equal(new[]
             {
                 "System.Int32 Number (Simple)", "System.Decimal Total (Simple)", "System.Boolean Paid (Simple)",
-                "System.DateTime Date (Simple)", "Dorm.Tests.InvoiceStatus Status (Simple)",
-                "Dorm.Tests.Customer Buyer (Reference)", "Dorm.Tests.Address ShipTo (Component)",
+                "System.DateTime Date (Simple)", "Dorm.Tests.InvoiceStatus Status (Simple)", "System.String Tag (Simple)",
+                "Dorm.Tests.Customer Buyer (Reference)", "Dorm.Tests.Address ShipTo (Component)", "Dorm.Tests.Address InvoiceTo (Component)",
                 "Dorm.Tests.Line Lines (HasMany) cascade", "Dorm.Tests.Tag Tags (HasManyToMany) cascade",
             }, MapLocator.GetMap<Invoice>().Select(m => m + (m.Cascade ? " cascade" : "")));
         }
@@ -41,7 +41,8 @@ namespace Dorm.Tests
         {
             Assert.Equal(
                 "CREATE TABLE Invoice (\n  ID bigint IDENTITY(1,1) PRIMARY KEY\n ,Number int\n ,Total decimal(20)\n ,Paid bit\n" +
-                " ,Date smalldatetime\n ,Status int\n ,BuyerID bigint\n ,ShipToStreet varchar(200)\n ,ShipToCity varchar(200)\n);\n" +
+                " ,Date smalldatetime\n ,Status int\n ,Tag varchar(200)\n ,BuyerID bigint\n ,ShipToStreet varchar(200)\n ,ShipToCity varchar(200)\n" +
+                " ,InvoiceToStreet varchar(200)\n ,InvoiceToCity varchar(200)\n);\n" +
                 "CREATE TABLE InvoiceTag (\n  InvoiceID bigint\n ,TagID bigint\n);\n",
                 this.db.ScriptTable<Invoice>());
             var tables = this.db.ScriptAll().Split('\n').Where(l => l.StartsWith("CREATE TABLE")).OrderBy(l => l);
@@ -54,7 +55,7 @@ namespace Dorm.Tests
             var second = new Invoice
             {
                 Number = 8, Buyer = this.ann, ShipTo = new Address { Street = "Quay 2", City = "Molde" }, Date = new DateTime(2024, 5, 6),
-                Lines = new List<Line> { new Line { Product = "Pin", Quantity = 1 } }, Tags = new List<Tag> { this.urgent, this.export },
+                Lines = new List<Line> { new Line { Product = "Pin", Quantity = 300 } }, Tags = new List<Tag> { this.urgent, this.export },
             };
 
             Assert.True(this.db.Save(second));
@@ -66,7 +67,9 @@ namespace Dorm.Tests
                 new object[] { saved.Number, saved.Total, saved.Paid, saved.Date, saved.Status, saved.Buyer.Name, saved.ShipTo.Street, saved.ShipTo.City });
             Assert.Equal(new[] { "Bolt 3", "Nut 5" }, saved.Lines.Select(l => l.Product + " " + l.Quantity));
             Assert.Equal("urgent", saved.Tags.Single().Name);
-            Assert.Equal(new[] { "urgent", "export" }, this.db.First(new Query<Invoice>().GetID(second.ID).LoadAll()).Tags.Select(t => t.Name));
+            var secondSaved = this.db.First(new Query<Invoice>().GetID(second.ID).LoadAll());
+            Assert.Equal(new[] { "urgent", "export" }, secondSaved.Tags.Select(t => t.Name));
+            Assert.Equal(300, secondSaved.Lines[0].Quantity);
         }
 
         [Fact]
@@ -110,6 +113,7 @@ namespace Dorm.Tests
             Assert.Equal(new[] { 11 }, Numbers(order().Filter(x => x.Buyer).IsNull()));
             Assert.Equal(new[] { 7, 11 }, Numbers(order().Filter(x => x.ShipTo.City).EndsWith("GEN")));
             Assert.Equal(new[] { 9 }, Numbers(order().Filter(x => x.ShipTo.City).Contains("sl")));
+            Assert.Equal(new[] { 7 }, Numbers(order().Filter(x => x.InvoiceTo.City).Equals("Molde")));
             Assert.Equal(new[] { 7 }, Numbers(order().Filter(x => x.Lines).In(new[] { this.invoice.Lines[1] })));
             Assert.Equal(new[] { 9, 11 }, Numbers(order().Filter(x => x.Tags).NotIn(new[] { this.urgent })));
             Assert.Equal(new[] { 11 }, Numbers(order().Filter(x => x.Tags).IsNull()));
@@ -218,7 +222,7 @@ namespace Dorm.Tests
             using (var reader = this.db.ExecuteQuery("SELECT Product, Quantity FROM Line ORDER BY ID"))
             {
                 Assert.True(reader.Read());
-                Assert.Equal(new object[] { "Bolt", 3 }, new[] { reader["Product"], reader["Quantity"] });
+                Assert.Equal(new object[] { "Bolt", (short)3 }, new[] { reader["Product"], reader["Quantity"] });
             }
         }
 
@@ -246,7 +250,7 @@ namespace Dorm.Tests
             Assert.Equal(
                 "SELECT \nTOP (3) \n  Line.ID Line_ID\n, Line.Product Line_Product\n, Line.Quantity Line_Quantity\n" +
                 ", Invoice.ID Invoice_ID\n, Invoice.Number Invoice_Number\n, Invoice.Total Invoice_Total\n, Invoice.Paid Invoice_Paid\n" +
-                ", Invoice.Date Invoice_Date\n, Invoice.Status Invoice_Status\nFROM Line\nLEFT JOIN Invoice Invoice\nON Line.InvoiceID = Invoice.ID\n" +
+                ", Invoice.Date Invoice_Date\n, Invoice.Status Invoice_Status\n, Invoice.Tag Invoice_Tag\nFROM Line\nLEFT JOIN Invoice Invoice\nON Line.InvoiceID = Invoice.ID\n" +
                 "WHERE\n      Line.Quantity >= 2\n  AND Invoice.Number = 7\nORDER BY\n      Invoice.Number DESC\n     ,Line.Product ASC\n",
                 new Query<Line>().Filter(x => x.Quantity).GreatherThanOrEqual(2).Filter(x => x.Invoice.Number).Equals(7)
                     .Order(x => x.Invoice.Number, false).Order(x => x.Product).Top(3).ToString());

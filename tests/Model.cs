@@ -29,7 +29,7 @@ namespace Dorm.Tests
     {
         public long ID { get; set; }
         public string Product { get; set; }
-        public int Quantity { get; set; }
+        public short Quantity { get; set; }
         public Invoice Invoice { get; set; }
     }
 
@@ -41,8 +41,10 @@ namespace Dorm.Tests
         public bool Paid { get; set; }
         public DateTime Date { get; set; }
         public InvoiceStatus Status { get; set; }
+        public string Tag { get; set; }
         public Customer Buyer { get; set; }
         public Address ShipTo { get; set; }
+        public Address InvoiceTo { get; set; }
         public List<Line> Lines { get; set; }
         public List<Tag> Tags { get; set; }
     }
@@ -92,8 +94,10 @@ namespace Dorm.Tests
             Map(x => x.Paid);
             Map(x => x.Date);
             Map(x => x.Status);
+            Map(x => x.Tag);
             References(x => x.Buyer);
             HasComponent(x => x.ShipTo);
+            HasComponent(x => x.InvoiceTo);
             HasMany(x => x.Lines).Cascade();
             HasManyToMany(x => x.Tags).Cascade();
         }

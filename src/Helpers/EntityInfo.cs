@@ -67,9 +67,10 @@ namespace Dorm.Helpers
         {
             
             var propertyType = _entity.GetType().GetProperty(propertyName).PropertyType;
-            foreach (Type interfaceType in propertyType.GetInterfaces())
+            foreach (Type interfaceType in propertyType.GetInterfaces().Concat(new[] { propertyType }))
             {
-                return interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(IList<>);
+                if (interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(IList<>))
+                    return true;
             }
             return false;
         }

@@ -39,11 +39,11 @@ namespace Dorm.Maps
                 case "Decimal": Length = 20; return "decimal";
                 case "Double": Length = 20; return "decimal";
                 case "Boolean": return "bit";
-                case "Int16": return "tinyint";
+                case "Int16": return "smallint";
                 case "Int32": return "int";
                 case "Int64": return "bigint";
                 case "DateTime": return "smalldatetime";
-                case "TimeSpan": return "smalldatetime";
+                case "TimeSpan": return "time";
                 default:
                     if (PropertyType.IsEnum)
                     {

@@ -125,7 +125,7 @@ namespace Dorm.QueryObject
                 }
             }
 
-            this.compareValue = this.compareValue.ToString().Remove(this.compareValue.ToString().Length - 2, 2);
+            this.compareValue = this.compareValue == null ? "SELECT NULL WHERE 1 = 0" : this.compareValue.ToString().Remove(this.compareValue.ToString().Length - 2, 2);
             this.filterOption = FilterOptions.In;
             
             return ReturnQuery();
@@ -153,7 +153,7 @@ namespace Dorm.QueryObject
                 }
             }
 
-            this.compareValue = this.compareValue.ToString().Remove(this.compareValue.ToString().Length - 2, 2);
+            this.compareValue = this.compareValue == null ? "SELECT NULL WHERE 1 = 0" : this.compareValue.ToString().Remove(this.compareValue.ToString().Length - 2, 2);
 
             this.filterOption = FilterOptions.NotIn;
 

@@ -94,7 +94,7 @@ namespace Dorm.QueryObject
 
         public FilterBuilder<T> Filter(string propertyName)
         {
-            if (propertyName.Contains(".") && propertyName.StartsWith(EntityName))
+            if (propertyName.Contains(".") && propertyName.StartsWith(EntityName + "."))
                 propertyName = propertyName.Substring(propertyName.IndexOf(".") + 1);
 
             if (propertyName.Contains("."))
@@ -180,7 +180,7 @@ namespace Dorm.QueryObject
             AddJoins(query);
             if (Filters != null) AddFilters(query);
             if (WhereClause != null) AddWhere(query);
-            if (Prefix != Prefix.Count)
+            if (Prefix != Prefix.Count && Prefix != Prefix.Max)
             {
 
                 if (Orders != null)
@@ -310,12 +310,9 @@ namespace Dorm.QueryObject
             var directProperties = EntityProperties.Where(property =>
                 property.MappingType != MappedProperty.MappingTypes.HasMany &&
                 property.MappingType != MappedProperty.MappingTypes.HasManyToMany);
-            var directFilters = Filters.Where(filter =>
-                    directProperties.Any(p => filter.PropertyName.Contains(p.PropertyName)) ||
-                    filter.PropertyName == EntityName + ".ID").ToList();
-            var childrenFilters = Filters.Where(filter => !directProperties.Any(
-                p => filter.PropertyName.Contains(p.PropertyName)) &&
-                    filter.PropertyName != EntityName + ".ID").ToList();
+            var directFilters = Filters.Where(filter => !EntityProperties.Except(directProperties).Any(
+                p => filter.PropertyName == EntityName + "." + p.PropertyName)).ToList();
+            var childrenFilters = Filters.Except(directFilters).ToList();
 
             AddDirectFilters(query, directFilters);
             AddChildFilters(query, directFilters, childrenFilters);
@@ -335,7 +332,7 @@ namespace Dorm.QueryObject
                 }
 
                 var mappedProperty = EntityProperties.FirstOrDefault(
-                    p => childFilter.PropertyName.Contains(p.PropertyName));
+                    p => childFilter.PropertyName == EntityName + "." + p.PropertyName);
                 var mappedProperties = MapLocator.GetMap(mappedProperty.PropertyType);
 
                 if (mappedProperty.MappingType == MappedProperty.MappingTypes.HasMany)

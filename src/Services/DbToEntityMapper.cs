@@ -41,6 +41,7 @@ namespace Dorm.Services
         {
             // Entity
             var entity = FillEntityScalars(type, dataReader, out mappedProperties, alias);
+            if (entity == null) return null;
 
             // References
             FillEntityReferences(dataReader, mappedProperties, entity);

@@ -16,8 +16,9 @@ namespace SqlServerStandIn
             { "int", typeof(int) },
             { "bigint", typeof(long) },
             { "bit", typeof(bool) },
-            { "tinyint", typeof(byte) },
+            { "smallint", typeof(short) },
             { "smalldatetime", typeof(DateTime) },
+            { "time", typeof(TimeSpan) },
             { "decimal", typeof(decimal) },
             { "varchar", typeof(string) },
         };
@@ -40,6 +41,7 @@ namespace SqlServerStandIn
         {
             var value = this.reader.GetValue(ordinal);
             var type = GetSqlServerType(ordinal);
+            if (type == typeof(TimeSpan) && value is string) return TimeSpan.Parse((string)value, CultureInfo.InvariantCulture);
             return value == DBNull.Value || type == null ? value : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
 

@@ -95,9 +95,9 @@ namespace Dorm.Helpers
                 var parentPropertyName = mappedProperties.Where(
                     c => c.MappingType == MappedProperty.MappingTypes.Reference &&
                         c.PropertyType == child.GetType()).FirstOrDefault().PropertyName;
-                var parenPropertyInfo = child.GetType().GetProperty(parentPropertyName);
-                if (parenPropertyInfo != null)
-                    parenPropertyInfo.SetValue(child, _entity, null);
+                var parentPropertyInfo = child.GetType().GetProperty(parentPropertyName);
+                if (parentPropertyInfo != null)
+                    parentPropertyInfo.SetValue(child, _entity, null);
             }
             // por si la relación está modelada al revés i.e Factura tiene una propiedad Cliente, se le manda un Cliente
            foreach (var propertyInfo in child.GetType().GetProperties())

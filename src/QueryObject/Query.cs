@@ -285,10 +285,10 @@ namespace Dorm.QueryObject
                 p => p.MappingType == MappedProperty.MappingTypes.Component))
             {
                 var simpleComponentProperties = MapLocator.GetMap(component.PropertyType);
-                var relationshopPropertiesToJoin = CreateJoinExpressions(
+                var relationshipPropertiesToJoin = CreateJoinExpressions(
                     simpleComponentProperties.Where(
                     p => p.MappingType == MappedProperty.MappingTypes.Reference));
-                foreach (var joinExpression in relationshopPropertiesToJoin)
+                foreach (var joinExpression in relationshipPropertiesToJoin)
                 {
                     query.Append(joinExpression.JoinType + " JOIN " + joinExpression.ForeignEntityType.Name + " " +
                                  component.PropertyName + "_" + joinExpression.PropertyName);
@@ -337,31 +337,31 @@ namespace Dorm.QueryObject
 
                 if (mappedProperty.MappingType == MappedProperty.MappingTypes.HasMany)
                 {
-                    var relationShippedNullableProperty =
+                    var inverseProperty =
                         mappedProperties.FirstOrDefault(x => x.PropertyType == typeof(T));
 
                     switch (childFilter.Comparison)
                     {
                         case FilterOptions.In:
                             query.AppendLine(EntityName + ".ID IN ");
-                            query.AppendLine("(SELECT " + relationShippedNullableProperty.PropertyName + "ID FROM ");
+                            query.AppendLine("(SELECT " + inverseProperty.PropertyName + "ID FROM ");
                             query.AppendLine(mappedProperty.PropertyType.Name + " WHERE ID IN (" + childFilter.CompareValue +
                                              "))");
                             break;
                         case FilterOptions.NotIn:
                             query.AppendLine(EntityName + ".ID NOT IN ");
-                            query.AppendLine("(SELECT " + relationShippedNullableProperty.PropertyName + "ID FROM ");
+                            query.AppendLine("(SELECT " + inverseProperty.PropertyName + "ID FROM ");
                             query.AppendLine(mappedProperty.PropertyType.Name + " WHERE ID IN (" + childFilter.CompareValue +
                                              "))");
                             break;
                         case FilterOptions.IsNull:
                             query.AppendLine("(SELECT COUNT(0) FROM " + mappedProperty.PropertyType.Name);
-                            query.AppendLine(" WHERE " + relationShippedNullableProperty.PropertyName + "ID = " + EntityName +
+                            query.AppendLine(" WHERE " + inverseProperty.PropertyName + "ID = " + EntityName +
                                              ".ID) = 0");
                             break;
                         case FilterOptions.IsNotNull:
                             query.AppendLine("(SELECT COUNT(0) FROM " + mappedProperty.PropertyType.Name);
-                            query.AppendLine(" WHERE " + relationShippedNullableProperty.PropertyName + "ID = " + EntityName +
+                            query.AppendLine(" WHERE " + inverseProperty.PropertyName + "ID = " + EntityName +
                                              ".ID) > 0");
                             break;
                         default:

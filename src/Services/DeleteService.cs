@@ -20,20 +20,20 @@ namespace Dorm.Services
 
         public void MapAndRun(object entity)
         {
-            var sentLocalTransaction = !dataAccess.HasValidTransaction;
+            var autoTransaction = !dataAccess.HasValidTransaction;
             try
             {
-                if (sentLocalTransaction)
+                if (autoTransaction)
                     dataAccess.BeginTransaction();
 
                 DeleteEntity(new EntityInfo(entity));
 
-                if (sentLocalTransaction)
+                if (autoTransaction)
                     dataAccess.CommitTransaction();
             }
             catch (Exception)
             {
-                if (sentLocalTransaction)
+                if (autoTransaction)
                     dataAccess.RollbackTransaction();
                 throw;
             }

@@ -20,10 +20,10 @@ namespace Dorm.Services
         public Boolean MapAndRun(T entity)
         {
             var entityInfo = new EntityInfo(entity);
-            Boolean sentLocalTransaction = !this.DataAccess.HasValidTransaction;
+            Boolean autoTransaction = !this.DataAccess.HasValidTransaction;
             try
             {
-                if (sentLocalTransaction)
+                if (autoTransaction)
                     this.DataAccess.BeginTransaction();
 
                 Boolean result;
@@ -32,13 +32,13 @@ namespace Dorm.Services
                 else
                     result = ManageEntityUpdate(entityInfo);
 
-                if (sentLocalTransaction)
+                if (autoTransaction)
                     this.DataAccess.CommitTransaction();
 
                 return result;
             } catch (Exception)
             {
-                if (sentLocalTransaction)
+                if (autoTransaction)
                     this.DataAccess.RollbackTransaction();
                 throw;
             }

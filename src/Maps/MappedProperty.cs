@@ -26,8 +26,7 @@ namespace Dorm.Maps
 
         public static string GetManyToManyTableName(string oneType, string otherType)
         {
-            var sortMe = new[] { oneType, otherType };
-            var sorted = sortMe.OrderBy(s => s).ToArray();
+            var sorted = new[] { oneType, otherType }.OrderBy(s => s).ToArray();
             return sorted[0] + sorted[1];
         }
 

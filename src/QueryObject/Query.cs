@@ -262,7 +262,6 @@ namespace Dorm.QueryObject
         private void AddFrom(StringBuilder query)
         {
             query.Append("FROM " + EntityName);
-            if (EntityName != EntityName) query.Append(" " + EntityName);
             query.AppendLine();
         }
 

@@ -93,7 +93,7 @@ namespace Dorm.QueryObject
                                         }
                                         else
                                         {
-                                            SetValues.Add(new Parameter { PropertyName = map.PropertyName + componentMap.PropertyName, PropertyValue = componentEntity.GetValue(componentMap.PropertyName) });
+                                            SetValues.Add(new Parameter { PropertyName = map.PropertyName + componentMap.PropertyName, PropertyValue = simpleValue });
                                         }
                                     }
                                         break;

@@ -22,7 +22,7 @@ namespace Dorm.Services
                     while (dataReader.Read())
                     {
                         List<MappedProperty> mappedProperties;
-                        var entity = Convert.ChangeType(FillEntity(entityType, dataReader, out mappedProperties, entityType.Name), entityType);
+                        var entity = FillEntity(entityType, dataReader, out mappedProperties, entityType.Name);
                         entityList.Add(entity);
                     }
                     dataReader.Close();
@@ -86,7 +86,7 @@ namespace Dorm.Services
                 if (dataReader.GetSchemaTable().Select("ColumnName Like '" + property.PropertyName + "_%'").Length > 0)
                 {
                     List<MappedProperty> subMappedProperties;
-                    var value = Convert.ChangeType(FillEntityScalars(property.PropertyType, dataReader, out subMappedProperties, property.PropertyName), property.PropertyType);
+                    var value = FillEntityScalars(property.PropertyType, dataReader, out subMappedProperties, property.PropertyName);
                     if (value != null)
                     {
                         entity.GetType().GetProperty(property.PropertyName).SetValue(entity, value, null);
@@ -123,7 +123,7 @@ namespace Dorm.Services
                         if (dataReader.GetSchemaTable().Select("ColumnName Like '" + aliasedProperty + "_%'").Length > 0)
                         {
                             List<MappedProperty> subMappedProperties;
-                            var value = Convert.ChangeType(FillEntity(property.PropertyType, dataReader, out subMappedProperties, aliasedProperty), property.PropertyType);
+                            var value = FillEntity(property.PropertyType, dataReader, out subMappedProperties, aliasedProperty);
                             if (value != null)
                             {
                                 componentInstance.GetType().GetProperty(property.PropertyName).SetValue(componentInstance, value, null);

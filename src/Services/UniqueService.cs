@@ -26,8 +26,7 @@ namespace Dorm.Services
 
             query.Filter(typeof (T).Name + ".ID").NotEquals(entityInfo.ID);
 
-            var result = Convert.ToInt32(dataAccess.ExecuteScalar(query.ToString())) == 0;
-            return result;
+            return Convert.ToInt32(dataAccess.ExecuteScalar(query.ToString())) == 0;
         }
     }
 }
